@@ -1,0 +1,88 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Windows.Forms;
+using Aspose.Email.Clients.Imap;
+using MailKit;
+using MailKit.Security;
+using MimeKit;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+/// <summary>
+/// Runs the dialog against the sample account that tests/imap-server seeds on 127.0.0.1:10143.
+/// </summary>
+internal static class Sample
+{
+    /// <summary>
+    /// Every selectable folder of the sample account with its messages, read with MailKit.
+    /// </summary>
+    public static readonly Dictionary<string, List<MimeMessage>> Folders = ReadFolders();
+
+    public static DialogResult Export(string format, string directory, bool filtering = false, DateTime fromDate = default(DateTime),
+        DateTime toDate = default(DateTime), string logs = null, bool selectedOnly = false, Action<ImapExportForm> shown = null)
+    {
+        ImapClient client = new ImapClient("127.0.0.1", 10143, "test", "secret");
+        using (ImapExportForm form = new ImapExportForm(new TreeView(), format, client, directory, filtering, fromDate, toDate,
+                   logs != null, logs + "/", selectedOnly))
+        {
+            form.Shown += (s, e) => shown?.Invoke(form);
+            return form.ShowDialog();
+        }
+    }
+
+    public static string NewDirectory()
+    {
+        return Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName())).FullName;
+    }
+
+    public static void Click(Form form, string button)
+    {
+        ((Button)form.Controls[button]).PerformClick();
+    }
+
+    public static void Later(int milliseconds, Action action)
+    {
+        Timer timer = new Timer { Interval = milliseconds };
+        timer.Tick += (s, e) =>
+        {
+            timer.Dispose();
+            action();
+        };
+        timer.Start();
+    }
+
+    /// <summary>
+    /// The files that the export wrote into the directory of each folder, one for each message.
+    /// </summary>
+    public static void AssertOneFileEach(string directory, string extension)
+    {
+        foreach (KeyValuePair<string, List<MimeMessage>> folder in Folders)
+        {
+            string[] files = Directory.GetFiles(Path.Combine(directory, folder.Key.Replace('/', '\\')), "*" + extension);
+            Assert.Equal(folder.Value.Count, files.Length);
+        }
+    }
+
+    private static Dictionary<string, List<MimeMessage>> ReadFolders()
+    {
+        using (MailKit.Net.Imap.ImapClient client = new MailKit.Net.Imap.ImapClient())
+        {
+            client.Connect("127.0.0.1", 10143, SecureSocketOptions.None);
+            client.Authenticate("test", "secret");
+            Dictionary<string, List<MimeMessage>> folders = new Dictionary<string, List<MimeMessage>>();
+            foreach (IMailFolder folder in client.GetFolders(client.PersonalNamespaces[0]))
+            {
+                if ((folder.Attributes & (FolderAttributes.NoSelect | FolderAttributes.NonExistent)) == 0)
+                {
+                    folder.Open(FolderAccess.ReadOnly);
+                    folders[folder.FullName] = Enumerable.Range(0, folder.Count).Select(i => folder.GetMessage(i)).ToList();
+                }
+            }
+
+            return folders;
+        }
+    }
+}
