@@ -888,9 +888,8 @@ public sealed class ImapExportForm : Form
     public string SanitizeFileName(string s)
     {
         // Each invalid file-name character becomes "_", so two in a row give two underscores. A
-        // null subject throws here; the per-message catch in the caller logs it and skips that
-        // message.
-        string random = string.Join("_", s.Split(Path.GetInvalidFileNameChars()));
+        // null subject gives an empty name, so the caller names that message "__" plus its number.
+        string random = string.Join("_", (s ?? string.Empty).Split(Path.GetInvalidFileNameChars()));
         return random;
     }
 

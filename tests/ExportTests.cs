@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using System.Linq;
 using System.Windows.Forms;
@@ -18,6 +19,49 @@ public class ExportTests
             var exported = Directory.GetFiles(Path.Combine(directory, folder.Key.Replace('/', '\\')), "*.eml")
                 .Select(f => MimeMessage.Load(f).MessageId).OrderBy(id => id);
             Assert.Equal(folder.Value.Select(m => m.MessageId).OrderBy(id => id), exported);
+        }
+    }
+
+    [Theory]
+    [InlineData(".msg")]
+    [InlineData(".html")]
+    [InlineData(".mhtml")]
+    public void PerMessageExportWritesFilesOfTheirFormat(string format)
+    {
+        string directory = Sample.NewDirectory();
+
+        Assert.Equal(DialogResult.OK, Sample.Export(format, directory));
+
+        Sample.AssertOneFileEach(directory, format);
+        Assert.True(File.Exists(Path.Combine(directory, "INBOX", "__3" + format)));
+        string welcome = Path.Combine(directory, "INBOX", "Welcome__1" + format);
+        if (format == ".msg")
+        {
+            Assert.Equal(new byte[] { 0xD0, 0xCF, 0x11, 0xE0 }, File.ReadAllBytes(welcome).Take(4));
+        }
+        else if (format == ".html")
+        {
+            Assert.Contains("Subject: Welcome", File.ReadAllText(welcome));
+            Assert.Contains("Hello and welcome.", File.ReadAllText(welcome));
+        }
+        else
+        {
+            TextPart page = (TextPart)((MultipartRelated)MimeMessage.Load(welcome).Body).Root;
+            Assert.True(page.IsHtml);
+            Assert.Contains("Hello and welcome.", page.Text);
+        }
+    }
+
+    [Fact]
+    public void FileNamesAreSanitized()
+    {
+        using (ImapExportForm form = new ImapExportForm(new TreeView(), ".eml", Sample.Client(), Sample.NewDirectory(), false,
+                   DateTime.MinValue, DateTime.MaxValue, false, "/", false))
+        {
+            Assert.Equal("a_b_c", form.SanitizeFileName("a/b\0c"));
+            Assert.Equal(string.Empty, form.SanitizeFileName(null));
+            Assert.True(ImapExportForm.IsValidFileName("Re_ Plan v2_1"));
+            Assert.False(ImapExportForm.IsValidFileName("a/b"));
         }
     }
 }

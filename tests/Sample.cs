@@ -24,13 +24,17 @@ internal static class Sample
     public static DialogResult Export(string format, string directory, bool filtering = false, DateTime fromDate = default(DateTime),
         DateTime toDate = default(DateTime), string logs = null, bool selectedOnly = false, Action<ImapExportForm> shown = null)
     {
-        ImapClient client = new ImapClient("127.0.0.1", 10143, "test", "secret");
-        using (ImapExportForm form = new ImapExportForm(new TreeView(), format, client, directory, filtering, fromDate, toDate,
+        using (ImapExportForm form = new ImapExportForm(new TreeView(), format, Client(), directory, filtering, fromDate, toDate,
                    logs != null, logs + "/", selectedOnly))
         {
             form.Shown += (s, e) => shown?.Invoke(form);
             return form.ShowDialog();
         }
+    }
+
+    public static ImapClient Client()
+    {
+        return new ImapClient("127.0.0.1", 10143, "test", "secret");
     }
 
     public static string NewDirectory()

@@ -55,8 +55,9 @@ namespace Aspose.Email
             }
             else if (options == SaveOptions.DefaultMhtml)
             {
-                MimeMessage page = new MimeMessage();
-                page.Body = new MultipartRelated { Root = new TextPart("html") { Text = ToHtml() } };
+                MimeMessage page = new MimeMessage(Message.From, Message.To, Subject ?? string.Empty,
+                    new MultipartRelated { Root = new TextPart("html") { Text = ToHtml() } });
+                page.Date = Message.Date;
                 page.WriteTo(path);
             }
             else
