@@ -53,6 +53,32 @@ public class ExportTests
     }
 
     [Fact]
+    public void MboxExportHoldsEveryMessageOfTheAccount()
+    {
+        string directory = Sample.NewDirectory();
+
+        Assert.Equal(DialogResult.OK, Sample.Export(".mbox", directory));
+
+        string mbox = Directory.GetFiles(directory, "test*.mbox").Single();
+        Assert.Equal(Sample.Folders.Values.Sum(messages => messages.Count), CountMessages(mbox));
+        Assert.Contains("\n>From the start, this line needs quoting.\n>>From here too.\n", File.ReadAllText(mbox));
+    }
+
+    [Fact]
+    public void MboxFoldersExportWritesOneFilePerFolder()
+    {
+        string directory = Sample.NewDirectory();
+
+        Assert.Equal(DialogResult.OK, Sample.Export(".mboxfolders", directory));
+
+        foreach (var folder in Sample.Folders)
+        {
+            string mbox = Path.Combine(directory, folder.Key.Replace('/', '\\'), folder.Key.Replace('/', '-') + ".mbox");
+            Assert.Equal(folder.Value.Count, CountMessages(mbox));
+        }
+    }
+
+    [Fact]
     public void FileNamesAreSanitized()
     {
         using (ImapExportForm form = new ImapExportForm(new TreeView(), ".eml", Sample.Client(), Sample.NewDirectory(), false,
@@ -62,6 +88,21 @@ public class ExportTests
             Assert.Equal(string.Empty, form.SanitizeFileName(null));
             Assert.True(ImapExportForm.IsValidFileName("Re_ Plan v2_1"));
             Assert.False(ImapExportForm.IsValidFileName("a/b"));
+        }
+    }
+
+    private static int CountMessages(string mbox)
+    {
+        using (FileStream stream = File.OpenRead(mbox))
+        {
+            MimeParser parser = new MimeParser(stream, MimeFormat.Mbox);
+            int count = 0;
+            for (; !parser.IsEndOfStream; count++)
+            {
+                parser.ParseMessage();
+            }
+
+            return count;
         }
     }
 }
