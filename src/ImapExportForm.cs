@@ -280,7 +280,14 @@ public sealed class ImapExportForm : Form
                             {
                                 // A failed message is logged and the loop goes on, so one bad
                                 // message does not stop the folder.
-                                File.AppendAllText(saveLogsPath, ex1.ToString());
+                                try
+                                {
+                                    File.AppendAllText(saveLogsPath, ex1.ToString());
+                                }
+                                catch
+                                {
+                                    // ignored
+                                }
                             }
                         }
                     }
@@ -289,7 +296,14 @@ public sealed class ImapExportForm : Form
                 {
                     // A failed folder, for example one whose select fails, is logged and skipped,
                     // and the next folder continues.
-                    File.AppendAllText(saveLogsPath, ex2.ToString());
+                    try
+                    {
+                        File.AppendAllText(saveLogsPath, ex2.ToString());
+                    }
+                    catch
+                    {
+                        // ignored
+                    }
                 }
             }
         }

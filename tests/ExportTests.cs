@@ -79,6 +79,21 @@ public class ExportTests
     }
 
     [Fact]
+    public void PstExportPutsEveryFolderOnceUnderItsParents()
+    {
+        string directory = Sample.NewDirectory();
+
+        Assert.Equal(DialogResult.OK, Sample.Export(".pst", directory));
+
+        string[] record = File.ReadAllLines(Directory.GetFiles(directory, "test_*.pst").Single());
+        foreach (var folder in Sample.Folders)
+        {
+            Assert.Single(record, "Folder: " + folder.Key);
+            Assert.Equal(folder.Value.Count, record.Count(line => line.StartsWith("Message: " + folder.Key + " | ")));
+        }
+    }
+
+    [Fact]
     public void FileNamesAreSanitized()
     {
         using (ImapExportForm form = new ImapExportForm(new TreeView(), ".eml", Sample.Client(), Sample.NewDirectory(), false,
