@@ -909,10 +909,15 @@ public sealed class ImapExportForm : Form
 
     private void Cancel_Click(object sender, EventArgs e)
     {
-        // ThreadState has to equal Running exactly. While the worker is suspended or in a managed
-        // wait, its state differs and this click does nothing.
-        if (exportThread != null && exportThread.ThreadState == ThreadState.Running)
+        // This works whenever the worker is alive, also while it waits or is paused. A paused
+        // worker is resumed first, because .NET Framework refuses to abort a suspended thread.
+        if (exportThread != null && exportThread.IsAlive)
         {
+            if ((exportThread.ThreadState & (ThreadState.Suspended | ThreadState.SuspendRequested)) != 0)
+            {
+                exportThread.Resume();
+            }
+
             // Abort raises ThreadAbortException in the worker. Its catch blocks see it, but it is
             // rethrown at the end of each one, so the worker's final DialogResult Invoke is not
             // reached. The form therefore sets Abort and closes itself here.

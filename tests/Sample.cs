@@ -22,12 +22,21 @@ internal static class Sample
     public static readonly Dictionary<string, List<MimeMessage>> Folders = ReadFolders();
 
     public static DialogResult Export(string format, string directory, bool filtering = false, DateTime fromDate = default(DateTime),
-        DateTime toDate = default(DateTime), string logs = null, bool selectedOnly = false, Action<ImapExportForm> shown = null)
+        DateTime toDate = default(DateTime), string logs = null, bool selectedOnly = false, Action<ImapExportForm> started = null)
     {
         using (ImapExportForm form = new ImapExportForm(new TreeView(), format, Client(), directory, filtering, fromDate, toDate,
                    logs != null, logs + "/", selectedOnly))
         {
-            form.Shown += (s, e) => shown?.Invoke(form);
+            // started runs once the export shows its first folder, when the start is logged.
+            bool begun = false;
+            form.Controls["Label1"].TextChanged += (s, e) =>
+            {
+                if (!begun && started != null)
+                {
+                    begun = true;
+                    form.BeginInvoke(new MethodInvoker(() => started(form)));
+                }
+            };
             return form.ShowDialog();
         }
     }
@@ -47,14 +56,18 @@ internal static class Sample
         ((Button)form.Controls[button]).PerformClick();
     }
 
-    public static void Later(int milliseconds, Action action)
+    /// <summary>
+    /// Clicks the button after the delay, unless the form has closed by then.
+    /// </summary>
+    public static void ClickLater(Form form, string button, int milliseconds)
     {
         Timer timer = new Timer { Interval = milliseconds };
         timer.Tick += (s, e) =>
         {
             timer.Dispose();
-            action();
+            Click(form, button);
         };
+        form.FormClosed += (s, e) => timer.Dispose();
         timer.Start();
     }
 
