@@ -58,8 +58,10 @@ public class OptionTests
 
         DialogResult result = Sample.Export(".eml", directory, logs: directory, started: form =>
         {
+            // Mono can crash when a thread is aborted before its suspension has taken hold, so
+            // Cancel comes once the pause is in force, as a person's click would.
             Sample.Click(form, "pauseBtn");
-            Sample.Click(form, "Cancel");
+            Sample.ClickLater(form, "Cancel", 300);
             // Where Cancel is ignored, this resumes the export, which then ends with OK.
             Sample.ClickLater(form, "pauseBtn", 2000);
         });
