@@ -16,7 +16,7 @@ public class ExportTests
 
         foreach (var folder in Sample.Folders)
         {
-            var exported = Directory.GetFiles(Path.Combine(directory, folder.Key.Replace('/', '\\')), "*.eml")
+            var exported = Directory.GetFiles(Sample.FolderDirectory(directory, folder.Key), "*.eml")
                 .Select(f => MimeMessage.Load(f).MessageId).OrderBy(id => id);
             Assert.Equal(folder.Value.Select(m => m.MessageId).OrderBy(id => id), exported);
         }
@@ -73,7 +73,7 @@ public class ExportTests
 
         foreach (var folder in Sample.Folders)
         {
-            string mbox = Path.Combine(directory, folder.Key.Replace('/', '\\'), folder.Key.Replace('/', '-') + ".mbox");
+            string mbox = Path.Combine(Sample.FolderDirectory(directory, folder.Key), folder.Key.Replace('/', '-') + ".mbox");
             Assert.Equal(folder.Value.Count, CountMessages(mbox));
         }
     }

@@ -26,11 +26,7 @@ public class OptionTests
         Assert.Equal(DialogResult.OK, Sample.Export(".eml", directory, selectedOnly: true));
 
         Assert.Contains(Sample.Folders.Values, messages => messages.Count > 20);
-        foreach (var folder in Sample.Folders)
-        {
-            string[] files = Directory.GetFiles(Path.Combine(directory, folder.Key.Replace('/', '\\')), "*.eml");
-            Assert.Equal(Math.Min(20, folder.Value.Count), files.Length);
-        }
+        Sample.AssertOneFileEach(directory, ".eml", 20);
     }
 
     [Fact]

@@ -51,6 +51,15 @@ internal static class Sample
         return Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName())).FullName;
     }
 
+    /// <summary>
+    /// The directory of an IMAP folder in the export: on mono a backslash is an ordinary
+    /// file-name character, so "INBOX/Work" gives one directory, "INBOX\Work".
+    /// </summary>
+    public static string FolderDirectory(string directory, string folder)
+    {
+        return Path.Combine(directory, folder.Replace('/', '\\'));
+    }
+
     public static void Click(Form form, string button)
     {
         ((Button)form.Controls[button]).PerformClick();
@@ -72,14 +81,15 @@ internal static class Sample
     }
 
     /// <summary>
-    /// The files that the export wrote into the directory of each folder, one for each message.
+    /// The files that the export wrote into the directory of each folder, one for each message
+    /// up to cap.
     /// </summary>
-    public static void AssertOneFileEach(string directory, string extension)
+    public static void AssertOneFileEach(string directory, string extension, int cap = int.MaxValue)
     {
         foreach (KeyValuePair<string, List<MimeMessage>> folder in Folders)
         {
-            string[] files = Directory.GetFiles(Path.Combine(directory, folder.Key.Replace('/', '\\')), "*" + extension);
-            Assert.Equal(folder.Value.Count, files.Length);
+            string[] files = Directory.GetFiles(FolderDirectory(directory, folder.Key), "*" + extension);
+            Assert.Equal(Math.Min(cap, folder.Value.Count), files.Length);
         }
     }
 
