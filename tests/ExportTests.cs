@@ -41,8 +41,9 @@ public class ExportTests
         }
         else if (format == ".html")
         {
-            Assert.Contains("Subject: Welcome", File.ReadAllText(welcome));
-            Assert.Contains("Hello and welcome.", File.ReadAllText(welcome));
+            string page = File.ReadAllText(welcome);
+            Assert.Contains("Subject: Welcome", page);
+            Assert.Contains("Hello and welcome.", page);
         }
         else
         {
