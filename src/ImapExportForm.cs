@@ -96,12 +96,26 @@ public sealed class ImapExportForm : Form
 
         if (backupFormat == ".pst")
         {
-            // This lists the top-level folders; each one is then walked recursively.
-            ImapFolderInfoCollection lst = imapClient.ListFolders(true);
-            foreach (ImapFolderInfo f in lst)
+            try
             {
-                AllFolders.Add(f.Name);
-                FolderManager(f.Name);
+                // This lists the top-level folders; each one is then walked recursively.
+                ImapFolderInfoCollection lst = imapClient.ListFolders(true);
+                foreach (ImapFolderInfo f in lst)
+                {
+                    AllFolders.Add(f.Name);
+                    FolderManager(f.Name);
+                }
+            }
+            catch (Exception ex)
+            {
+                try
+                {
+                    File.AppendAllText(saveLogsPath, ex.ToString());
+                }
+                catch
+                {
+                    // ignored
+                }
             }
 
             PstThreading();
@@ -116,11 +130,25 @@ public sealed class ImapExportForm : Form
         }
         else
         {
-            ImapFolderInfoCollection lst = imapClient.ListFolders(true);
-            foreach (ImapFolderInfo f in lst)
+            try
             {
-                AllFolders.Add(f.Name);
-                FolderManager(f.Name);
+                ImapFolderInfoCollection lst = imapClient.ListFolders(true);
+                foreach (ImapFolderInfo f in lst)
+                {
+                    AllFolders.Add(f.Name);
+                    FolderManager(f.Name);
+                }
+            }
+            catch (Exception ex)
+            {
+                try
+                {
+                    File.AppendAllText(saveLogsPath, ex.ToString());
+                }
+                catch
+                {
+                    // ignored
+                }
             }
 
             MultiThreading();
@@ -165,7 +193,10 @@ public sealed class ImapExportForm : Form
             }
             catch (Exception ee)
             {
+                // Without a PST file nothing can be exported, so the form closes as not finished.
                 MessageBox.Show(ee.Message);
+                Invoke(new MethodInvoker(delegate { DialogResult = DialogResult.Abort; }));
+                return;
             }
 
             foreach (string mFolderName in selectedFolders)
@@ -318,6 +349,14 @@ public sealed class ImapExportForm : Form
                 // ignored
             }
         }
+        finally
+        {
+            // Disposing writes out and closes the PST file, also after Cancel.
+            if (ps != null)
+            {
+                ps.Dispose();
+            }
+        }
 
         // Setting DialogResult on the UI thread closes the modal form. It is reached even after
         // the outer catch.
@@ -437,8 +476,8 @@ public sealed class ImapExportForm : Form
                                     {
                                         if (backupFormat == ".eml")
                                         {
-                                            // A failed save is dropped without a log entry, and
-                                            // the next message continues.
+                                            // A failed save is logged by the message's catch,
+                                            // and the next message continues.
                                             try
                                             {
                                                 path = folderPath + @"//" + fileName + ".eml";
@@ -446,7 +485,7 @@ public sealed class ImapExportForm : Form
                                             }
                                             catch
                                             {
-                                                // ignored
+                                                throw;
                                             }
                                         }
                                         else if (backupFormat == ".msg")
@@ -458,7 +497,7 @@ public sealed class ImapExportForm : Form
                                             }
                                             catch
                                             {
-                                                // ignored
+                                                throw;
                                             }
                                         }
                                         else if (backupFormat == ".emlx")
@@ -472,7 +511,7 @@ public sealed class ImapExportForm : Form
                                             }
                                             catch
                                             {
-                                                // ignored
+                                                throw;
                                             }
                                         }
                                         else if (backupFormat == ".html")
@@ -484,7 +523,7 @@ public sealed class ImapExportForm : Form
                                             }
                                             catch
                                             {
-                                                // ignored
+                                                throw;
                                             }
                                         }
                                         else if (backupFormat == ".mhtml")
@@ -496,7 +535,7 @@ public sealed class ImapExportForm : Form
                                             }
                                             catch
                                             {
-                                                // ignored
+                                                throw;
                                             }
                                         }
                                     }
@@ -512,7 +551,7 @@ public sealed class ImapExportForm : Form
                                         }
                                         catch
                                         {
-                                            // ignored
+                                            throw;
                                         }
                                     }
                                     else if (backupFormat == ".msg")
@@ -524,7 +563,7 @@ public sealed class ImapExportForm : Form
                                         }
                                         catch
                                         {
-                                            // ignored
+                                            throw;
                                         }
                                     }
                                     else if (backupFormat == ".emlx")
@@ -536,7 +575,7 @@ public sealed class ImapExportForm : Form
                                         }
                                         catch
                                         {
-                                            // ignored
+                                            throw;
                                         }
                                     }
                                     else if (backupFormat == ".html")
@@ -548,7 +587,7 @@ public sealed class ImapExportForm : Form
                                         }
                                         catch
                                         {
-                                            // ignored
+                                            throw;
                                         }
                                     }
                                     else if (backupFormat == ".mhtml")
@@ -560,7 +599,7 @@ public sealed class ImapExportForm : Form
                                         }
                                         catch
                                         {
-                                            // ignored
+                                            throw;
                                         }
                                     }
                                 }
@@ -611,107 +650,129 @@ public sealed class ImapExportForm : Form
     {
         int msgCount;
 
-        ImapFolderInfoCollection lst = imapClient.ListFolders(true);
-        foreach (ImapFolderInfo f in lst)
+        try
         {
-            AllFolders.Add(f.Name);
-            FolderManager(f.Name);
-        }
-
-
-        string mboxFileName = directoryPath + "//" + Path.GetFileNameWithoutExtension(imapClient.Username) +
-                              DateTime.Now.ToLongTimeString().Replace(":", string.Empty).Replace(" ", string.Empty) +
-                              ".mbox";
-        // The using blocks dispose the writer first and then the stream.
-        using (FileStream fs = new FileStream(mboxFileName, FileMode.OpenOrCreate, FileAccess.ReadWrite))
-        using (MboxrdStorageWriter mbs = new MboxrdStorageWriter(fs, false))
-        {
-            // These are the folders FolderManager collected into the shared list.
-            foreach (string mFolderName in selectedFolders)
+            ImapFolderInfoCollection lst = imapClient.ListFolders(true);
+            foreach (ImapFolderInfo f in lst)
             {
-                try
-                {
-                    imapClient.SelectFolder(mFolderName);
+                AllFolders.Add(f.Name);
+                FolderManager(f.Name);
+            }
 
-                    ImapFolderInfo mailboxInfo = imapClient.GetFolderInfo(mFolderName);
-                    int totalCount;
-                    if (selectedOnly)
+
+            string mboxFileName = directoryPath + "//" + Path.GetFileNameWithoutExtension(imapClient.Username) +
+                                  DateTime.Now.ToLongTimeString().Replace(":", string.Empty).Replace(" ", string.Empty) +
+                                  ".mbox";
+            // The using blocks dispose the writer first and then the stream. A file of the same
+            // name, from a run at the same time of day, is replaced rather than partly overwritten.
+            using (FileStream fs = new FileStream(mboxFileName, FileMode.Create, FileAccess.ReadWrite))
+            using (MboxrdStorageWriter mbs = new MboxrdStorageWriter(fs, false))
+            {
+                // These are the folders FolderManager collected into the shared list.
+                foreach (string mFolderName in selectedFolders)
+                {
+                    try
                     {
-                        if (mailboxInfo.TotalMessageCount <= 20)
+                        imapClient.SelectFolder(mFolderName);
+
+                        ImapFolderInfo mailboxInfo = imapClient.GetFolderInfo(mFolderName);
+                        int totalCount;
+                        if (selectedOnly)
                         {
-                            totalCount = mailboxInfo.TotalMessageCount;
+                            if (mailboxInfo.TotalMessageCount <= 20)
+                            {
+                                totalCount = mailboxInfo.TotalMessageCount;
+                            }
+                            else
+                            {
+                                totalCount = 20;
+                            }
                         }
                         else
                         {
-                            totalCount = 20;
+                            totalCount = mailboxInfo.TotalMessageCount;
                         }
-                    }
-                    else
-                    {
-                        totalCount = mailboxInfo.TotalMessageCount;
-                    }
 
-                    ImapPageInfo collectionInfo =
-                        imapClient.ListMessagesByPage(totalCount, 0, new PageSettings());
+                        ImapPageInfo collectionInfo =
+                            imapClient.ListMessagesByPage(totalCount, 0, new PageSettings());
 
-                    Invoke(new MethodInvoker(delegate
-                    {
-                        progressBar1.Maximum = totalCount;
-                        progressBar1.Value = 0;
-                        Label1.Text = @"Scanning: " + mFolderName + @" Folder.";
-                    }));
-
-                    int colCount = collectionInfo.Items.Count;
-
-                    msgCount = 0;
-                    if (colCount != 0)
-                    {
-                        foreach (ImapMessageInfo msgInfo in collectionInfo.Items)
+                        Invoke(new MethodInvoker(delegate
                         {
-                            try
+                            progressBar1.Maximum = totalCount;
+                            progressBar1.Value = 0;
+                            Label1.Text = @"Scanning: " + mFolderName + @" Folder.";
+                        }));
+
+                        int colCount = collectionInfo.Items.Count;
+
+                        msgCount = 0;
+                        if (colCount != 0)
+                        {
+                            foreach (ImapMessageInfo msgInfo in collectionInfo.Items)
                             {
-                                msgCount += 1;
-
-                                Invoke(new MethodInvoker(delegate
+                                try
                                 {
-                                    progressBar1.Value += 1;
-                                    Label1.Text = @"Folder [" + mFolderName + @"]" + @" Fetching Email: " +
-                                                  msgInfo.Subject + @".";
-                                    Label2.Text = @"Folder [" + mFolderName + @"]" + @" Email " + msgCount +
-                                                  @" of " + collectionInfo.Items.Count;
-                                }));
+                                    msgCount += 1;
 
-                                MailMessage msg = imapClient.FetchMessage(msgInfo.UniqueId);
-                                if (filtering)
-                                {
-                                    if (msg.Date.Date >= fromDate.Date && msg.Date.Date <= toDate.Date)
+                                    Invoke(new MethodInvoker(delegate
+                                    {
+                                        progressBar1.Value += 1;
+                                        Label1.Text = @"Folder [" + mFolderName + @"]" + @" Fetching Email: " +
+                                                      msgInfo.Subject + @".";
+                                        Label2.Text = @"Folder [" + mFolderName + @"]" + @" Email " + msgCount +
+                                                      @" of " + collectionInfo.Items.Count;
+                                    }));
+
+                                    MailMessage msg = imapClient.FetchMessage(msgInfo.UniqueId);
+                                    if (filtering)
+                                    {
+                                        if (msg.Date.Date >= fromDate.Date && msg.Date.Date <= toDate.Date)
+                                        {
+                                            mbs.WriteMessage(msg);
+                                        }
+                                    }
+                                    else
                                     {
                                         mbs.WriteMessage(msg);
                                     }
                                 }
-                                else
+                                catch (Exception ex1)
                                 {
-                                    mbs.WriteMessage(msg);
+                                    try
+                                    {
+                                        File.AppendAllText(saveLogsPath, ex1.ToString());
+                                    }
+                                    catch
+                                    {
+                                        // ignored
+                                    }
                                 }
-                            }
-                            catch (Exception)
-                            {
-                                // ignored
                             }
                         }
                     }
-                }
-                catch (Exception ex)
-                {
-                    try
+                    catch (Exception ex)
                     {
-                        File.AppendAllText(saveLogsPath, ex.ToString());
-                    }
-                    catch
-                    {
-                        // ignored
+                        try
+                        {
+                            File.AppendAllText(saveLogsPath, ex.ToString());
+                        }
+                        catch
+                        {
+                            // ignored
+                        }
                     }
                 }
+            }
+        }
+        catch (Exception ex2)
+        {
+            try
+            {
+                File.AppendAllText(saveLogsPath, ex2.ToString());
+            }
+            catch
+            {
+                // ignored
             }
         }
 
@@ -818,9 +879,16 @@ public sealed class ImapExportForm : Form
                                         mbs.WriteMessage(msg);
                                     }
                                 }
-                                catch
+                                catch (Exception ex1)
                                 {
-                                    // ignored
+                                    try
+                                    {
+                                        File.AppendAllText(saveLogsPath, ex1.ToString());
+                                    }
+                                    catch
+                                    {
+                                        // ignored
+                                    }
                                 }
                             }
                         }

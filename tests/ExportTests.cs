@@ -66,6 +66,35 @@ public class ExportTests
     }
 
     [Fact]
+    public void MboxExportReplacesAnOlderFileOfTheSameName()
+    {
+        string directory = Sample.NewDirectory();
+        // The file is named after the time of day, so a longer, older file waits for each of the
+        // next seconds.
+        string older = new string('x', 100000);
+        for (int i = 0; i < 30; i++)
+        {
+            string time = DateTime.Now.AddSeconds(i).ToLongTimeString().Replace(":", string.Empty).Replace(" ", string.Empty);
+            File.WriteAllText(Path.Combine(directory, "test" + time + ".mbox"), older);
+        }
+
+        Assert.Equal(DialogResult.OK, Sample.Export(".mbox", directory));
+
+        Assert.Single(Directory.GetFiles(directory, "test*.mbox"), f => new FileInfo(f).Length < older.Length);
+    }
+
+    [Fact]
+    public void MboxExportIntoAMissingDirectoryLogsTheFailureAndEnds()
+    {
+        string directory = Sample.NewDirectory();
+
+        Assert.Equal(DialogResult.OK, Sample.Export(".mbox", Path.Combine(directory, "missing"), logs: directory));
+
+        string log = File.ReadAllText(Directory.GetFiles(Path.Combine(directory, "Logs"), "Log*.txt").Single());
+        Assert.Contains("DirectoryNotFoundException", log);
+    }
+
+    [Fact]
     public void MboxFoldersExportWritesOneFilePerFolder()
     {
         string directory = Sample.NewDirectory();

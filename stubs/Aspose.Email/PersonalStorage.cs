@@ -1,6 +1,7 @@
 // A plain stand-in for the PST classes of the paid Aspose.Email library: no served package writes
-// PST files. Instead of a PST it writes, as it goes, a plain-text record of the store's name, of
-// each folder path that is created and of each message that is added.
+// PST files. Instead of a PST it writes a plain-text record of the store's name, of each folder
+// path that is created and of each message that is added. Like a PST, the file stays open until
+// the storage is disposed, and what is written is complete only then.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -28,12 +29,15 @@ namespace Aspose.Email.Storage.Pst
         Unicode
     }
 
-    public class PersonalStorage
+    public class PersonalStorage : IDisposable
     {
+        private readonly StreamWriter writer;
+
         private PersonalStorage(string path)
         {
-            Store = new MessageStore(path);
-            RootFolder = new FolderInfo(path, string.Empty);
+            writer = new StreamWriter(path);
+            Store = new MessageStore(writer);
+            RootFolder = new FolderInfo(writer, string.Empty);
         }
 
         public MessageStore Store { get; private set; }
@@ -42,35 +46,39 @@ namespace Aspose.Email.Storage.Pst
 
         public static PersonalStorage Create(string path, FileFormatVersion version)
         {
-            File.WriteAllText(path, string.Empty);
             return new PersonalStorage(path);
+        }
+
+        public void Dispose()
+        {
+            writer.Dispose();
         }
     }
 
     public class MessageStore
     {
-        private readonly string path;
+        private readonly TextWriter writer;
 
-        internal MessageStore(string path)
+        internal MessageStore(TextWriter writer)
         {
-            this.path = path;
+            this.writer = writer;
         }
 
         public void ChangeDisplayName(string name)
         {
-            File.AppendAllText(path, @"Store: " + name + "\n");
+            writer.Write(@"Store: " + name + "\n");
         }
     }
 
     public class FolderInfo
     {
-        private readonly string path;
+        private readonly TextWriter writer;
         private readonly string folderPath;
         private readonly Dictionary<string, FolderInfo> subFolders = new Dictionary<string, FolderInfo>();
 
-        internal FolderInfo(string path, string folderPath)
+        internal FolderInfo(TextWriter writer, string folderPath)
         {
-            this.path = path;
+            this.writer = writer;
             this.folderPath = folderPath;
         }
 
@@ -86,16 +94,16 @@ namespace Aspose.Email.Storage.Pst
 
         public FolderInfo AddSubFolder(string name)
         {
-            FolderInfo folder = new FolderInfo(path, folderPath.Length == 0 ? name : folderPath + "/" + name);
+            FolderInfo folder = new FolderInfo(writer, folderPath.Length == 0 ? name : folderPath + "/" + name);
             subFolders.Add(name, folder);
-            File.AppendAllText(path, @"Folder: " + folder.folderPath + "\n");
+            writer.Write(@"Folder: " + folder.folderPath + "\n");
             return folder;
         }
 
         public void AddMessage(MapiMessage message)
         {
-            File.AppendAllText(path, @"Message: " + folderPath + " | " +
-                                     message.Date.ToString(@"yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture) + " | " + message.Subject + "\n");
+            writer.Write(@"Message: " + folderPath + " | " +
+                         message.Date.ToString(@"yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture) + " | " + message.Subject + "\n");
         }
     }
 }
