@@ -90,8 +90,7 @@ public class ExportTests
 
         Assert.Equal(DialogResult.OK, Sample.Export(".mbox", Path.Combine(directory, "missing"), logs: directory));
 
-        string log = File.ReadAllText(Directory.GetFiles(Path.Combine(directory, "Logs"), "Log*.txt").Single());
-        Assert.Contains("DirectoryNotFoundException", log);
+        Assert.Contains("DirectoryNotFoundException", Sample.ReadLog(directory));
     }
 
     [Fact]

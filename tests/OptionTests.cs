@@ -40,7 +40,7 @@ public class OptionTests
             Sample.Click(form, "pauseBtn");
         }));
 
-        string log = File.ReadAllText(Directory.GetFiles(Path.Combine(directory, "Logs"), "Log*.txt").Single());
+        string log = Sample.ReadLog(directory);
         Assert.Contains("Job has been started...", log);
         Assert.Contains("Mailbox doesn't exist: Projects", log);
         Assert.Contains("Process Paused...", log);
@@ -63,7 +63,7 @@ public class OptionTests
         });
 
         Assert.Equal(DialogResult.Abort, result);
-        Assert.Contains("Process Canceled...", File.ReadAllText(Directory.GetFiles(Path.Combine(directory, "Logs"), "Log*.txt").Single()));
+        Assert.Contains("Process Canceled...", Sample.ReadLog(directory));
     }
 
     [Fact]

@@ -60,6 +60,14 @@ internal static class Sample
         return Path.Combine(directory, folder.Replace('/', '\\'));
     }
 
+    /// <summary>
+    /// The text of the one log file that an export with its logs in directory wrote.
+    /// </summary>
+    public static string ReadLog(string directory)
+    {
+        return File.ReadAllText(Directory.GetFiles(Path.Combine(directory, "Logs"), "Log*.txt").Single());
+    }
+
     public static void Click(Form form, string button)
     {
         ((Button)form.Controls[button]).PerformClick();
