@@ -1007,7 +1007,7 @@ public sealed class ImapExportForm : Form
     {
         // The button text is the pause state: the current text decides whether this click pauses
         // or resumes.
-        if (pauseBtn.Text == bari.TextPausePause)
+        if (pauseBtn.Text == PauseButtonText.Pause)
         {
             if (saveLogs)
             {
@@ -1016,7 +1016,7 @@ public sealed class ImapExportForm : Form
                 w.Close();
             }
 
-            pauseBtn.Text = bari.TextResume;
+            pauseBtn.Text = PauseButtonText.Resume;
             // Suspend freezes the worker wherever it is, and Resume continues it from that same
             // point.
             exportThread.Suspend();
@@ -1030,7 +1030,7 @@ public sealed class ImapExportForm : Form
                 w.Close();
             }
 
-            pauseBtn.Text = bari.TextPausePause;
+            pauseBtn.Text = PauseButtonText.Pause;
             exportThread.Resume();
         }
     }
