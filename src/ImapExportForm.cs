@@ -73,7 +73,7 @@ public sealed class ImapExportForm : Form
         }
     }
 
-    private void form2_Load(object sender, EventArgs e)
+    private void ImapExportForm_Load(object sender, EventArgs e)
     {
         // The export runs on its own thread, started on Load, so the form stays responsive. All UI
         // updates go through Invoke.
@@ -1126,10 +1126,10 @@ public sealed class ImapExportForm : Form
         this.Icon = ((System.Drawing.Icon)(resources.GetObject("$this.Icon")));
         this.MaximumSize = new System.Drawing.Size(558, 240);
         this.MinimumSize = new System.Drawing.Size(558, 240);
-        this.Name = "Form2";
+        this.Name = "ImapExportForm";
         this.StartPosition = System.Windows.Forms.FormStartPosition.CenterScreen;
         this.Text = "Professional Export Software";
-        this.Load += new System.EventHandler(this.form2_Load);
+        this.Load += new System.EventHandler(this.ImapExportForm_Load);
         this.ResumeLayout(false);
         this.PerformLayout();
 
