@@ -118,15 +118,15 @@ public sealed class ImapExportForm : Form
                 }
             }
 
-            PstThreading();
+            ExportToPst();
         }
         else if (backupFormat == ".mbox")
         {
-            MboxThreading();
+            ExportToMbox();
         }
         else if (backupFormat == ".mboxfolders")
         {
-            MboxPerFolderThreading();
+            ExportToMboxPerFolder();
         }
         else
         {
@@ -151,7 +151,7 @@ public sealed class ImapExportForm : Form
                 }
             }
 
-            MultiThreading();
+            ExportToMessageFiles();
         }
     }
 
@@ -176,7 +176,7 @@ public sealed class ImapExportForm : Form
         selectedFolders = AllFolders;
     }
 
-    private void PstThreading()
+    private void ExportToPst()
     {
         try
         {
@@ -363,7 +363,7 @@ public sealed class ImapExportForm : Form
         Invoke(new MethodInvoker(delegate { DialogResult = DialogResult.OK; }));
     }
 
-    private void MultiThreading()
+    private void ExportToMessageFiles()
     {
         try
         {
@@ -646,7 +646,7 @@ public sealed class ImapExportForm : Form
         Invoke(new MethodInvoker(delegate { DialogResult = DialogResult.OK; }));
     }
 
-    private void MboxThreading()
+    private void ExportToMbox()
     {
         int msgCount;
 
@@ -779,7 +779,7 @@ public sealed class ImapExportForm : Form
         Invoke(new MethodInvoker(delegate { DialogResult = DialogResult.OK; }));
     }
 
-    private void MboxPerFolderThreading()
+    private void ExportToMboxPerFolder()
     {
         int msgCount;
 
