@@ -203,9 +203,6 @@ public sealed class ImapExportForm : Form
             {
                 try
                 {
-                    string curF = mFolderName;
-
-
                     // The PST folder path is rebuilt level by level, and an existing subfolder is
                     // reused. This is why "INBOX/A" and "INBOX/B" end up under a single INBOX.
                     string[] fName = mFolderName.Split('/');
@@ -234,12 +231,11 @@ public sealed class ImapExportForm : Form
                         // Invoke, which blocks until the UI has run the delegate.
                         Invoke(new MethodInvoker(delegate
                         {
-                            Label1.Text = @"Backing up Emails in Local Pst File for " + curF + @" Folder.";
+                            Label1.Text = @"Backing up Emails in Local Pst File for " + mFolderName + @" Folder.";
                         }));
                     }
 
                     imapClient.SelectFolder(mFolderName);
-                    int msgCount = 0;
                     ImapFolderInfo mailboxInfo = imapClient.GetFolderInfo(mFolderName);
                     int totalCount;
                     // With selectedOnly, each folder is capped at 20 messages. For example, a
@@ -260,11 +256,10 @@ public sealed class ImapExportForm : Form
                         totalCount = mailboxInfo.TotalMessageCount;
                     }
 
-                    // This requests one page, at offset msgCount (still 0), sized to totalCount,
-                    // so a single call lists every message to process.
+                    // This requests the first page, sized to totalCount, so a single call lists
+                    // every message to process.
                     ImapPageInfo collectionInfo =
-                        imapClient.ListMessagesByPage(totalCount, msgCount, new PageSettings());
-                    int colCount = collectionInfo.Items.Count;
+                        imapClient.ListMessagesByPage(totalCount, 0, new PageSettings());
                     Invoke(new MethodInvoker(delegate
                     {
                         // Each processed message adds one to the bar, so the bar reaches Maximum
@@ -273,7 +268,7 @@ public sealed class ImapExportForm : Form
                         progressBar1.Value = 0;
                         Label1.Text = @"Processing: " + mFolderName + @" Folder.";
                     }));
-                    if (colCount != 0)
+                    if (collectionInfo.Items.Count != 0)
                     {
                         int i = 0;
                         foreach (ImapMessageInfo msgInfo in collectionInfo.Items)
@@ -371,11 +366,9 @@ public sealed class ImapExportForm : Form
             {
                 try
                 {
-                    String folderPath;
-
                     // Only '/' is treated as a level separator. Each level becomes a nested
                     // directory, so "INBOX/Work" maps to "<dir>//INBOX\Work".
-                    folderPath = directoryPath + "//" + mFolderName.Replace('/', '\\');
+                    string folderPath = directoryPath + "//" + mFolderName.Replace('/', '\\');
 
                     // A folder name with ".." levels could resolve outside the export directory.
                     // It is checked before anything is created, and the throw lands in the
@@ -703,10 +696,8 @@ public sealed class ImapExportForm : Form
                             Label1.Text = @"Scanning: " + mFolderName + @" Folder.";
                         }));
 
-                        int colCount = collectionInfo.Items.Count;
-
                         msgCount = 0;
-                        if (colCount != 0)
+                        if (collectionInfo.Items.Count != 0)
                         {
                             foreach (ImapMessageInfo msgInfo in collectionInfo.Items)
                             {
@@ -846,10 +837,8 @@ public sealed class ImapExportForm : Form
                             Label1.Text = @"Scanning: " + mFolderName + @" Folder.";
                         }));
 
-                        int colCount = collectionInfo.Items.Count;
-
                         msgCount = 0;
-                        if (colCount != 0)
+                        if (collectionInfo.Items.Count != 0)
                         {
                             foreach (ImapMessageInfo msgInfo in collectionInfo.Items)
                             {
@@ -939,9 +928,7 @@ public sealed class ImapExportForm : Form
     {
         // The invalid characters are escaped into one regex character class. The result is true
         // only when none of them occurs.
-        bool isValid = !Regex.IsMatch(expression, @"[" + Regex.Escape(new string(Path.GetInvalidFileNameChars())) + @"]");
-
-        return isValid;
+        return !Regex.IsMatch(expression, @"[" + Regex.Escape(new string(Path.GetInvalidFileNameChars())) + @"]");
     }
 
     /// <summary>
@@ -971,8 +958,7 @@ public sealed class ImapExportForm : Form
     {
         // Each invalid file-name character becomes "_", so two in a row give two underscores. A
         // null subject gives an empty name, so the caller names that message "__" plus its number.
-        string random = string.Join("_", (s ?? string.Empty).Split(Path.GetInvalidFileNameChars()));
-        return random;
+        return string.Join("_", (s ?? string.Empty).Split(Path.GetInvalidFileNameChars()));
     }
 
     private void Cancel_Click(object sender, EventArgs e)
