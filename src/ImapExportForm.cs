@@ -44,7 +44,7 @@ public sealed class ImapExportForm : Form
     private readonly ImapClient imapClient;
 
 
-    public ImapExportForm(TreeView source, string backFor, ImapClient imapClient, string directoryPath, bool filtering, DateTime fromDate, DateTime toDate,
+    public ImapExportForm(TreeView source, string backupFormat, ImapClient imapClient, string directoryPath, bool filtering, DateTime fromDate, DateTime toDate,
         bool saveLogs, string saveLogsPath, bool selectedOnly)
     {
         InitializeComponent();
@@ -52,7 +52,7 @@ public sealed class ImapExportForm : Form
         this.selectedOnly = selectedOnly;
 
         this.directoryPath = directoryPath;
-        backupFormat = backFor;
+        this.backupFormat = backupFormat;
         this.filtering = filtering;
         this.fromDate = fromDate;
         this.toDate = toDate;
@@ -159,8 +159,8 @@ public sealed class ImapExportForm : Form
     {
         // This is a recursive walk of the subfolders, and the recursion depth equals the folder
         // nesting depth. Top-level names are added by the callers without a duplicate check.
-        ImapFolderInfoCollection childs = imapClient.ListFolders(name, true);
-        foreach (ImapFolderInfo c in childs)
+        ImapFolderInfoCollection children = imapClient.ListFolders(name, true);
+        foreach (ImapFolderInfo c in children)
         {
             // A name already collected is not added again, although its children are still walked.
             if (!AllFolders.Contains(c.Name))
@@ -410,12 +410,12 @@ public sealed class ImapExportForm : Form
                         Label1.Text = @"Processing: " + mFolderName + @" Folder.";
                     }));
 
-                    ImapPageInfo mInfo = imapClient.ListMessagesByPage(totalCount, msgCount, new PageSettings());
+                    ImapPageInfo collectionInfo = imapClient.ListMessagesByPage(totalCount, msgCount, new PageSettings());
 
                     // When the folder has zero messages, the message loop is skipped.
                     if (totalCount != 0)
                     {
-                        foreach (ImapMessageInfo imi in mInfo.Items)
+                        foreach (ImapMessageInfo msgInfo in collectionInfo.Items)
                         {
                             try
                             {
@@ -425,12 +425,12 @@ public sealed class ImapExportForm : Form
                                 {
                                     progressBar1.Value += 1;
                                     Label1.Text = @"Folder [" + mFolderName + @"]" + @" Fetching Email: " +
-                                                  imi.Subject + @".";
+                                                  msgInfo.Subject + @".";
                                     Label2.Text = @"Folder [" + mFolderName + @"]" + @" Email " + msgCount +
-                                                  @" of " + mInfo.Items.Count;
+                                                  @" of " + collectionInfo.Items.Count;
                                 }));
 
-                                MailMessage msg = imapClient.FetchMessage(imi.UniqueId);
+                                MailMessage msg = imapClient.FetchMessage(msgInfo.UniqueId);
 
                                 // The file name is the sanitized subject plus "__" plus the
                                 // running number, so messages with the same subject in one folder
