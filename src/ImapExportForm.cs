@@ -205,26 +205,26 @@ public sealed class ImapExportForm : Form
                 {
                     // The PST folder path is rebuilt level by level, and an existing subfolder is
                     // reused. This is why "INBOX/A" and "INBOX/B" end up under a single INBOX.
-                    string[] fName = mFolderName.Split('/');
+                    string[] levels = mFolderName.Split('/');
 
 
                     FolderInfo rootFolder = null;
-                    FolderInfo rCurFolder = ps.RootFolder;
-                    for (int i = 0; i < fName.Length; i++)
+                    FolderInfo currentFolder = ps.RootFolder;
+                    for (int i = 0; i < levels.Length; i++)
                     {
-                        if (rCurFolder == null)
+                        if (currentFolder == null)
                         {
-                            rCurFolder = rootFolder;
+                            currentFolder = rootFolder;
                         }
 
-                        FolderInfo cur = rCurFolder.GetSubFolder(fName[i]);
-                        if (cur == null)
+                        FolderInfo subFolder = currentFolder.GetSubFolder(levels[i]);
+                        if (subFolder == null)
                         {
-                            rCurFolder = rCurFolder.AddSubFolder(fName[i]);
+                            currentFolder = currentFolder.AddSubFolder(levels[i]);
                         }
                         else
                         {
-                            rCurFolder = cur;
+                            currentFolder = subFolder;
                         }
 
                         // Controls belong to the UI thread, so the worker updates them through
@@ -294,12 +294,12 @@ public sealed class ImapExportForm : Form
                                     // range are still fetched, but not stored.
                                     if (msg.Date.Date >= fromDate.Date && msg.Date.Date <= toDate.Date)
                                     {
-                                        rCurFolder.AddMessage(MapiMessage.FromMailMessage(msg));
+                                        currentFolder.AddMessage(MapiMessage.FromMailMessage(msg));
                                     }
                                 }
                                 else
                                 {
-                                    rCurFolder.AddMessage(MapiMessage.FromMailMessage(msg));
+                                    currentFolder.AddMessage(MapiMessage.FromMailMessage(msg));
                                 }
                             }
                             catch (Exception ex1)
